@@ -6,6 +6,8 @@ using System;
 
 namespace DeviceRendering
 {
+    public delegate void SendBrewStringEventHandler(object sender, BrewStringEventArgs e);
+
     /// <summary>
     /// BrewStringEventArgs
     /// </summary>

@@ -624,11 +624,12 @@ namespace DeviceRendering
                         OnSendBrewEvent(new BrewEventArgs(eventCode, msg));   // msg = 0, 1, 2, 3.  Each one represents a Screen Rotation degree
 
                         // Only 0 to 3 are quarter turns (0, 90, 180, 270 degrees), and any other
-                        // value falls back to 0. The old _rotation is passed in before it is
-                        // overwritten, because the static-image step needs both angles.
+                        // value falls back to 0. As on the rotate-string path, _rotation takes
+                        // the new angle first, and the static-image step is given both angles.
                         int newRotation = (msg >= 0 && msg <= 3) ? msg * 90 : 0;
-                        EdgeCase_StaticImage(newRotation, _rotation);
+                        int lastRotation = _rotation;
                         _rotation = (msg >= 0 && msg <= 3) ? msg * 90 : 0;
+                        EdgeCase_StaticImage(newRotation, lastRotation);
                         
                         ResizeDeviceDisplays();
                         break;
@@ -955,9 +956,7 @@ namespace DeviceRendering
                         ScreenClsid key = screenClsid;
                         var tempSD = _screens[key];
                         TouchScreen tempImage = tempSD.TouchScreen;
-                        // This stores whatever _rotation holds at call time. From the
-                        // rotate-string path, _rotation already holds the new angle. From the
-                        // numeric path, it still holds the old one.
+                        // Both rotate paths have set _rotation to the new angle by now.
                         tempImage.Rotation = _rotation;
 
                         RotateFlipType rotateFlipType = RotateFlipType.RotateNoneFlipNone;

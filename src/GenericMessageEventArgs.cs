@@ -2,6 +2,8 @@ using System;
 
 namespace DeviceRendering
 {
+    public delegate void GenericMessageEventHandler(object sender, GenericMessageEventArgs e);
+
     /// <summary>
     /// Event data carrying a single text message, fixed at construction.
     /// </summary>

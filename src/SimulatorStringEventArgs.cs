@@ -2,6 +2,8 @@ using System;
 
 namespace DeviceRendering
 {
+    public delegate void SendSimulatorStringEventHandler(object sender, SimulatorStringEventArgs e);
+
     /// <summary>
     /// Event data pairing a numeric event code with its text; both are fixed at construction.
     /// </summary>
