@@ -628,7 +628,7 @@ namespace DeviceRendering
                         // the new angle first, and the static-image step is given both angles.
                         int newRotation = (msg >= 0 && msg <= 3) ? msg * 90 : 0;
                         int lastRotation = _rotation;
-                        _rotation = (msg >= 0 && msg <= 3) ? msg * 90 : 0;
+                        _rotation = newRotation;
                         EdgeCase_StaticImage(newRotation, lastRotation);
                         
                         ResizeDeviceDisplays();
