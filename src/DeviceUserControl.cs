@@ -207,7 +207,12 @@ namespace DeviceRendering
             screenData.TouchScreen.BringToFront();
 
             // The indexer replaces an entry for an existing CLSID instead of throwing on a
-            // duplicate.
+            // duplicate, and the replaced entry's panel is removed and disposed.
+            if (_screens.ContainsKey(screenClsid))
+            {
+                Controls.Remove(_screens[screenClsid].TouchScreen);
+                _screens[screenClsid].TouchScreen.Dispose();
+            }
             _screens[screenClsid] = screenData;
 
             // Native size is read again and every screen, including the new one, is placed from
@@ -415,9 +420,9 @@ namespace DeviceRendering
             catch (Exception exc)
             {
                 MessageBox.Show("Exception in _flashPlayer.LoadMovie:\n" + exc.Message);
+                return false;
             }
-            // This returns true whether or not the movie loaded. Load failures appear only in a
-            // message box.
+            // A load failure is shown in a message box and returns false.
             return true;
         }
 
@@ -483,9 +488,9 @@ namespace DeviceRendering
                         return _ret.Trim();
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-                    OnOutputMessage(new GenericMessageEventArgs("PluginProxyInvoke Invalid pluginID:"));
+                    OnOutputMessage(new GenericMessageEventArgs("PluginProxyInvoke Invalid pluginID:" + values[0] + " " + ex.Message));
                     string _str = string.Empty;
                     return _str;
                 }
@@ -996,12 +1001,25 @@ namespace DeviceRendering
                 TouchScreen tempImage = tempSD.TouchScreen;
 
                 // The displayed image is a copy, so the caller keeps ownership of the bitmap
-                // passed in.
-                tempImage.Image = new Bitmap((Image)bitmap.Clone());
+                // passed in. The replaced image and device bitmap are disposed once replaced.
+                Image previousImage = tempImage.Image;
+                Bitmap previousBitmap = tempSD.BrewDeviceBitmap;
+                using (Image clone = (Image)bitmap.Clone())
+                {
+                    tempImage.Image = new Bitmap(clone);
+                }
 
                 // The same copy becomes the stored device bitmap, so later SWF sends use it.
                 tempSD.BrewDeviceBitmap = (Bitmap)(tempImage.Image);
                 tempSD.TouchScreen = tempImage;
+                if (previousImage != null)
+                {
+                    previousImage.Dispose();
+                }
+                if (previousBitmap != null)
+                {
+                    previousBitmap.Dispose();
+                }
             }
         }
 
@@ -1064,6 +1082,10 @@ namespace DeviceRendering
                         // 320x240, turned to 240x320, filled, then turned again to end as 320x240.
                         if (tempBitmap == null || tempBitmap.Width != args.Height || tempBitmap.Height != args.Width)
                         {
+                            if (tempBitmap != null)
+                            {
+                                tempBitmap.Dispose();
+                            }
                             tempBitmap = new System.Drawing.Bitmap(args.Height, args.Width, pixelFormat);
                         }
 
@@ -1177,7 +1199,10 @@ namespace DeviceRendering
                 System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(blankImage);
                 g.Clear(Color.Transparent);
                 blankImage.Save(memoryStream, ImageFormat.Png);
+                g.Dispose();
+                blankImage.Dispose();
             }
+            image2.Dispose();
 
             int t2x = System.Environment.TickCount;
             byte[] imageBytes = memoryStream.ToArray();

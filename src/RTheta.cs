@@ -86,9 +86,9 @@ namespace DeviceRendering
         {
             double x = R * Math.Cos(Theta);
             double y = R * Math.Sin(Theta);
-            // The casts truncate toward zero: x 2.9 gives 2, and x -2.9 gives -2.
-            int newX = (int)(x + 0);
-            int newY = (int)(y + 0);
+            // Each coordinate is rounded to the nearest pixel: x 2.9 gives 3, and x -2.9 gives -3.
+            int newX = (int)Math.Round(x);
+            int newY = (int)Math.Round(y);
             return new Point(newX, newY);
         }
 

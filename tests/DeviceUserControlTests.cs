@@ -290,7 +290,7 @@ namespace DeviceRendering.Tests
             _skin.Control.CurrentTarget = new SimTarget();
 
             Assert.Equal("", _skin.Call("PluginProxyInvoke", "zz;1;x"));
-            Assert.Contains("PluginProxyInvoke Invalid pluginID:", _skin.Messages);
+            Assert.Contains(_skin.Messages, m => m.StartsWith("PluginProxyInvoke Invalid pluginID:zz "));
         }
 
         [Fact]

@@ -38,7 +38,7 @@ namespace DeviceRendering.Tests
 
             RTheta difference = RTheta.Subtract(new RTheta(1, 0), new RTheta(3, 0));
             Assert.Equal(new Point(-2, 0), difference.ToPoint());
-            Assert.Equal(new Point(-2, 0), new RTheta(2.9, Math.PI).ToPoint());
+            Assert.Equal(new Point(-3, 0), new RTheta(2.9, Math.PI).ToPoint());
         }
     }
 }
