@@ -439,7 +439,7 @@ namespace DeviceRendering
         {
             try
             {
-                FlashPlayerFunctionCall2(sender, e);
+                DispatchFlashPlayerFunctionCall(sender, e);
             }
             catch (Exception ex)
             {
@@ -498,7 +498,7 @@ namespace DeviceRendering
             return string.Empty;
         }
 
-        private void FlashPlayerFunctionCall2(object sender, FlashPlayerExternalInterfaceEventArgs e)
+        private void DispatchFlashPlayerFunctionCall(object sender, FlashPlayerExternalInterfaceEventArgs e)
         {
             if (e.FunctionCall.FunctionName == "AddScreen")
             {
@@ -634,7 +634,7 @@ namespace DeviceRendering
                         int newRotation = (msg >= 0 && msg <= 3) ? msg * 90 : 0;
                         int lastRotation = _rotation;
                         _rotation = newRotation;
-                        EdgeCase_StaticImage(newRotation, lastRotation);
+                        RotateStaticImages(newRotation, lastRotation);
                         
                         ResizeDeviceDisplays();
                         break;
@@ -753,7 +753,7 @@ namespace DeviceRendering
             if (isSwfRotated)
             {
                 _rotation = angle;
-                EdgeCase_StaticImage(angle, lastRotation);
+                RotateStaticImages(angle, lastRotation);
             }
             else
             {
@@ -932,7 +932,7 @@ namespace DeviceRendering
         /// </summary>
         /// <param name="oldAngle"></param>
         /// <param name="newAngle"></param>
-        private void EdgeCase_StaticImage(int newAngle, int oldAngle)
+        private void RotateStaticImages(int newAngle, int oldAngle)
         {
             // Adding 360 before subtracting keeps the difference non-negative when the angles lie
             // between 0 and 359. For example, new 0 and old 270 give (360 + 0 - 270) % 360 = 90.
@@ -981,7 +981,7 @@ namespace DeviceRendering
                     break;
 
                 default:
-                    System.Diagnostics.Trace.WriteLine("Invalid angles in RotateAllDeviceBitmaps() newAngle=" + newAngle + ", oldAngle=" + oldAngle);
+                    System.Diagnostics.Trace.WriteLine("Invalid angles in RotateStaticImages() newAngle=" + newAngle + ", oldAngle=" + oldAngle);
                     break;
             }
         }
