@@ -663,7 +663,7 @@ namespace DeviceRendering
             {
                 //SIMULATOR_EVT_SCREEN_HIDE = 17332381,
                 case 17332381:
-                    bool hidden2 = false;
+                    bool hidden = false;
                     int screenNumber = 1;
                     foreach (string value in values)
                     {
@@ -679,7 +679,7 @@ namespace DeviceRendering
                                     screenNumber = int.Parse(tokens[1]);
                                     break;
                                 case "hidden":
-                                    hidden2 = Boolean.Parse(tokens[1]);
+                                    hidden = Boolean.Parse(tokens[1]);
                                     break;
                                 default:
                                     System.Diagnostics.Trace.WriteLine("Unexpected Name/Value in HandleSendSimulatorStringEvent: name=\"" + tokens[0] + "\" value=\"" + tokens[1]);
@@ -697,7 +697,7 @@ namespace DeviceRendering
                     }
                     // This runs once after all pairs are read. The resize inside the loop runs
                     // once for each pair, before the hide takes effect.
-                    HideScreen(ScreenClsidFromScreenNumber(screenNumber), hidden2);
+                    HideScreen(ScreenClsidFromScreenNumber(screenNumber), hidden);
                     break;
 
                 // Screen rotation
@@ -959,22 +959,22 @@ namespace DeviceRendering
                     foreach (ScreenClsid screenClsid in keys)
                     {
                         ScreenClsid key = screenClsid;
-                        var tempSD = _screens[key];
-                        TouchScreen tempImage = tempSD.TouchScreen;
+                        var screenData = _screens[key];
+                        TouchScreen touchScreen = screenData.TouchScreen;
                         // Both rotate paths have set _rotation to the new angle by now.
-                        tempImage.Rotation = _rotation;
+                        touchScreen.Rotation = _rotation;
 
                         RotateFlipType rotateFlipType = RotateFlipType.RotateNoneFlipNone;
                         if (angleDelta == 90) { rotateFlipType = RotateFlipType.Rotate90FlipNone; }
                         else if (angleDelta == 180) { rotateFlipType = RotateFlipType.Rotate180FlipNone; }
                         else if (angleDelta == 270) { rotateFlipType = RotateFlipType.Rotate270FlipNone; }
 
-                        if (tempImage.Image != null)
+                        if (touchScreen.Image != null)
                         {
-                            tempImage.Image.RotateFlip(rotateFlipType);
+                            touchScreen.Image.RotateFlip(rotateFlipType);
                         }
 
-                        tempSD.TouchScreen = tempImage;
+                        screenData.TouchScreen = touchScreen;
                         SendDeviceBitmapToSwf(key);
                     }
 
@@ -997,21 +997,21 @@ namespace DeviceRendering
             if (_screens.Count > 0)
             {
                 // This requires a DISPLAY1 entry whenever any screen exists.
-                var tempSD = _screens[ScreenClsid.AEECLSID_DISPLAY1];
-                TouchScreen tempImage = tempSD.TouchScreen;
+                var screenData = _screens[ScreenClsid.AEECLSID_DISPLAY1];
+                TouchScreen touchScreen = screenData.TouchScreen;
 
                 // The displayed image is a copy, so the caller keeps ownership of the bitmap
                 // passed in. The replaced image and device bitmap are disposed once replaced.
-                Image previousImage = tempImage.Image;
-                Bitmap previousBitmap = tempSD.BrewDeviceBitmap;
+                Image previousImage = touchScreen.Image;
+                Bitmap previousBitmap = screenData.BrewDeviceBitmap;
                 using (Image clone = (Image)bitmap.Clone())
                 {
-                    tempImage.Image = new Bitmap(clone);
+                    touchScreen.Image = new Bitmap(clone);
                 }
 
                 // The same copy becomes the stored device bitmap, so later SWF sends use it.
-                tempSD.BrewDeviceBitmap = (Bitmap)(tempImage.Image);
-                tempSD.TouchScreen = tempImage;
+                screenData.BrewDeviceBitmap = (Bitmap)(touchScreen.Image);
+                screenData.TouchScreen = touchScreen;
                 if (previousImage != null)
                 {
                     previousImage.Dispose();
@@ -1035,7 +1035,7 @@ namespace DeviceRendering
                     {
                         return;
                     }
-                    Bitmap tempBitmap = _screens[args.ScreenClsid].BrewDeviceBitmap;
+                    Bitmap deviceBitmap = _screens[args.ScreenClsid].BrewDeviceBitmap;
 
                     PixelFormat pixelFormat = PixelFormat.Format32bppRgb;
                     // The frame arrives already turned by args.Rotation, so only the difference to
@@ -1049,28 +1049,28 @@ namespace DeviceRendering
                     {
                         // The previous bitmap is reused while its size still matches, and a new
                         // one is allocated only when the frame size changes.
-                        if (tempBitmap == null || tempBitmap.Width != args.Width || tempBitmap.Height != args.Height)
+                        if (deviceBitmap == null || deviceBitmap.Width != args.Width || deviceBitmap.Height != args.Height)
                         {
-                            if (tempBitmap != null)
+                            if (deviceBitmap != null)
                             {
-                                tempBitmap.Dispose();
+                                deviceBitmap.Dispose();
                             }
-                            tempBitmap = new System.Drawing.Bitmap(args.Width, args.Height, pixelFormat);
+                            deviceBitmap = new System.Drawing.Bitmap(args.Width, args.Height, pixelFormat);
                         }
 
                         // Get a pointer to the array passed to the function
-                        BitmapData bmd = tempBitmap.LockBits(new Rectangle(0, 0, tempBitmap.Width, tempBitmap.Height),
+                        BitmapData bmd = deviceBitmap.LockBits(new Rectangle(0, 0, deviceBitmap.Width, deviceBitmap.Height),
                             System.Drawing.Imaging.ImageLockMode.ReadWrite, pixelFormat);
 
                         // Copy the array data passed to the pointer location of the locked bitmap 
                         System.Runtime.InteropServices.Marshal.Copy(args.BitArray, 0, bmd.Scan0, bmd.Stride * bmd.Height);
 
                         // Unlock the bitmap
-                        tempBitmap.UnlockBits(bmd);
+                        deviceBitmap.UnlockBits(bmd);
 
                         if (actualRotation == 180)
                         {
-                            tempBitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
+                            deviceBitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
                         }
                     }
 
@@ -1080,46 +1080,46 @@ namespace DeviceRendering
                         // Width) and then turned 90 degrees, so it has the source's own Width x
                         // Height layout when the raw rows are copied in. For a 240x320 frame: new
                         // 320x240, turned to 240x320, filled, then turned again to end as 320x240.
-                        if (tempBitmap == null || tempBitmap.Width != args.Height || tempBitmap.Height != args.Width)
+                        if (deviceBitmap == null || deviceBitmap.Width != args.Height || deviceBitmap.Height != args.Width)
                         {
-                            if (tempBitmap != null)
+                            if (deviceBitmap != null)
                             {
-                                tempBitmap.Dispose();
+                                deviceBitmap.Dispose();
                             }
-                            tempBitmap = new System.Drawing.Bitmap(args.Height, args.Width, pixelFormat);
+                            deviceBitmap = new System.Drawing.Bitmap(args.Height, args.Width, pixelFormat);
                         }
 
-                        tempBitmap.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                        deviceBitmap.RotateFlip(RotateFlipType.Rotate90FlipNone);
 
                         // Get a pointer to the array passed to the function
-                        BitmapData bmd = tempBitmap.LockBits(new Rectangle(0, 0, tempBitmap.Width, tempBitmap.Height),
+                        BitmapData bmd = deviceBitmap.LockBits(new Rectangle(0, 0, deviceBitmap.Width, deviceBitmap.Height),
                             System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
 
                         // Copy the array data passed to the pointer location of the locked bitmap 
                         System.Runtime.InteropServices.Marshal.Copy(args.BitArray, 0, bmd.Scan0, bmd.Stride * bmd.Height);
 
                         // Unlock the bitmap
-                        tempBitmap.UnlockBits(bmd);
+                        deviceBitmap.UnlockBits(bmd);
 
                         if (actualRotation == 90)
                         {
-                            tempBitmap.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                            deviceBitmap.RotateFlip(RotateFlipType.Rotate90FlipNone);
                         }
                         else if (actualRotation == 270)
                         {
-                            tempBitmap.RotateFlip(RotateFlipType.Rotate270FlipNone);
+                            deviceBitmap.RotateFlip(RotateFlipType.Rotate270FlipNone);
                         }
                     }
 
                     if (_screens.ContainsKey(args.ScreenClsid))
                     {
-                        ScreenData tempSD = _screens[args.ScreenClsid];
-                        TouchScreen tempImage = tempSD.TouchScreen;
+                        ScreenData screenData = _screens[args.ScreenClsid];
+                        TouchScreen touchScreen = screenData.TouchScreen;
 
-                        tempImage.Image = tempBitmap;
+                        touchScreen.Image = deviceBitmap;
 
-                        tempSD.BrewDeviceBitmap = tempBitmap;
-                        tempSD.TouchScreen = tempImage;
+                        screenData.BrewDeviceBitmap = deviceBitmap;
+                        screenData.TouchScreen = touchScreen;
                     }
                 }
 
@@ -1168,22 +1168,22 @@ namespace DeviceRendering
             // cannot trail the new one.
             memoryStream.Seek(0, SeekOrigin.Begin);
             memoryStream.SetLength(0);
-            int t1a = System.Environment.TickCount;
+            int t1 = System.Environment.TickCount;
 
             System.Diagnostics.Trace.WriteLine("SendDeviceBitmapToSwf - rotation=" + _rotation);
-            Bitmap image2 = new Bitmap(bitmap);
+            Bitmap rotatedImage = new Bitmap(bitmap);
             // The copy is turned opposite to _rotation (90 becomes 270, 270 becomes 90), and 0 or
             // any other value leaves it unturned. The stored bitmap itself is never modified here.
             switch (_rotation)
             {
                 case 90:
-                    image2.RotateFlip(RotateFlipType.Rotate270FlipNone);
+                    rotatedImage.RotateFlip(RotateFlipType.Rotate270FlipNone);
                     break;
                 case 180:
-                    image2.RotateFlip(RotateFlipType.Rotate180FlipNone);
+                    rotatedImage.RotateFlip(RotateFlipType.Rotate180FlipNone);
                     break;
                 case 270:
-                    image2.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                    rotatedImage.RotateFlip(RotateFlipType.Rotate90FlipNone);
                     break;
             }
 
@@ -1191,31 +1191,31 @@ namespace DeviceRendering
             // so the SWF blanks that screen instead of keeping the last frame.
             if (_screens[screenClsid].TouchScreen.IsOn)
             {
-                image2.Save(memoryStream, ImageFormat.Png);
+                rotatedImage.Save(memoryStream, ImageFormat.Png);
             }
             else
             {
-                Bitmap blankImage = new Bitmap(image2);
+                Bitmap blankImage = new Bitmap(rotatedImage);
                 System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(blankImage);
                 g.Clear(Color.Transparent);
                 blankImage.Save(memoryStream, ImageFormat.Png);
                 g.Dispose();
                 blankImage.Dispose();
             }
-            image2.Dispose();
+            rotatedImage.Dispose();
 
-            int t2x = System.Environment.TickCount;
+            int t2 = System.Environment.TickCount;
             byte[] imageBytes = memoryStream.ToArray();
 
             string imageString = Convert.ToBase64String(imageBytes);
 
-            int t3a = System.Environment.TickCount;
+            int t3 = System.Environment.TickCount;
             // The SWF receives one string, "screenNum=N,base64image=...", with the PNG encoded in
             // Base64.
             _flashPlayerProxy.Call(BrewMpAsLibrary, "UpdateScreen", "screenNum=" + ScreenNumberFromScreenClsid(screenClsid) + ",base64image=" + imageString);
-            int t5a = System.Environment.TickCount;
-            int deltaTicks = t5a - t0;
-            System.Diagnostics.Trace.WriteLine(System.DateTime.Now + ", - device image base 64 length is ," + imageString.Length + ", deltaTicks is ," + (t1a - t0) + "," + (t2x - t1a) + "," + (t3a - t2x) + "," + (t5a - t3a) + "," + (deltaTicks) + ", w," + bitmap.Width + ", h," + bitmap.Height);
+            int t4 = System.Environment.TickCount;
+            int deltaTicks = t4 - t0;
+            System.Diagnostics.Trace.WriteLine(System.DateTime.Now + ", - device image base 64 length is ," + imageString.Length + ", deltaTicks is ," + (t1 - t0) + "," + (t2 - t1) + "," + (t3 - t2) + "," + (t4 - t3) + "," + (deltaTicks) + ", w," + bitmap.Width + ", h," + bitmap.Height);
         }
 
         /// <summary>
@@ -1312,11 +1312,11 @@ namespace DeviceRendering
             {
                 foreach (KeyValuePair<ScreenClsid, ScreenData> kvp in _screens)
                 {
-                    var tempSD = kvp.Value;
-                    TouchScreen tempScreen = tempSD.TouchScreen;
-                    if (tempScreen != null)
+                    var screenData = kvp.Value;
+                    TouchScreen touchScreen = screenData.TouchScreen;
+                    if (touchScreen != null)
                     {
-                        tempScreen.SendToBack();
+                        touchScreen.SendToBack();
                     }
 
                     SendDeviceBitmapToSwf(kvp.Value.ScreenClsid);
@@ -1327,11 +1327,11 @@ namespace DeviceRendering
                 foreach (KeyValuePair<ScreenClsid, ScreenData> kvp in _screens)
                 {
                     ScreenData sd = kvp.Value;
-                    TouchScreen tempScreen = sd.TouchScreen;
-                    if (tempScreen != null)
+                    TouchScreen touchScreen = sd.TouchScreen;
+                    if (touchScreen != null)
                     {
-                        tempScreen.Image = sd.BrewDeviceBitmap;
-                        tempScreen.BringToFront();
+                        touchScreen.Image = sd.BrewDeviceBitmap;
+                        touchScreen.BringToFront();
                     }
                 }
             }
