@@ -236,8 +236,7 @@ namespace DeviceRendering
 
                 foreach (KeyValuePair<ScreenClsid, ScreenData> kvp in _screens)
                 {
-                    ScreenClsid screenClsid = kvp.Key;
-                    ResizeDeviceDisplay(screenClsid);
+                    ResizeDeviceDisplay(kvp.Key);
                 }
 
                 OnNativeSizeChanged(new EventArgs());
@@ -484,15 +483,13 @@ namespace DeviceRendering
 
                     if (_currentTarget != null && methodID >= 0)
                     {
-                        string _ret = _currentTarget.InvokeProxy(pluginID, (uint)methodID, arguments);
-                        return _ret.Trim();
+                        return _currentTarget.InvokeProxy(pluginID, (uint)methodID, arguments).Trim();
                     }
                 }
                 catch (Exception ex)
                 {
                     OnOutputMessage(new GenericMessageEventArgs("PluginProxyInvoke Invalid pluginID:" + values[0] + " " + ex.Message));
-                    string _str = string.Empty;
-                    return _str;
+                    return string.Empty;
                 }
             }
             return string.Empty;
@@ -516,9 +513,7 @@ namespace DeviceRendering
             {
                 string pluginIDMethodIDArguments = e.FunctionCall.Arguments[0].ToString();
 
-                string _result = PluginProxyInvoke(pluginIDMethodIDArguments);
-
-                e.Result = _result;
+                e.Result = PluginProxyInvoke(pluginIDMethodIDArguments);
             }
             else if (e.FunctionCall.FunctionName == "SendDeviceEvent")
             {
@@ -958,9 +953,7 @@ namespace DeviceRendering
 
                     foreach (ScreenClsid screenClsid in keys)
                     {
-                        ScreenClsid key = screenClsid;
-                        var screenData = _screens[key];
-                        TouchScreen touchScreen = screenData.TouchScreen;
+                        TouchScreen touchScreen = _screens[screenClsid].TouchScreen;
                         // Both rotate paths have set _rotation to the new angle by now.
                         touchScreen.Rotation = _rotation;
 
@@ -974,8 +967,7 @@ namespace DeviceRendering
                             touchScreen.Image.RotateFlip(rotateFlipType);
                         }
 
-                        screenData.TouchScreen = touchScreen;
-                        SendDeviceBitmapToSwf(key);
+                        SendDeviceBitmapToSwf(screenClsid);
                     }
 
                     break;
@@ -1010,8 +1002,7 @@ namespace DeviceRendering
                 }
 
                 // The same copy becomes the stored device bitmap, so later SWF sends use it.
-                screenData.BrewDeviceBitmap = (Bitmap)(touchScreen.Image);
-                screenData.TouchScreen = touchScreen;
+                screenData.BrewDeviceBitmap = (Bitmap)touchScreen.Image;
                 if (previousImage != null)
                 {
                     previousImage.Dispose();
@@ -1114,12 +1105,8 @@ namespace DeviceRendering
                     if (_screens.ContainsKey(args.ScreenClsid))
                     {
                         ScreenData screenData = _screens[args.ScreenClsid];
-                        TouchScreen touchScreen = screenData.TouchScreen;
-
-                        touchScreen.Image = deviceBitmap;
-
+                        screenData.TouchScreen.Image = deviceBitmap;
                         screenData.BrewDeviceBitmap = deviceBitmap;
-                        screenData.TouchScreen = touchScreen;
                     }
                 }
 
@@ -1312,8 +1299,7 @@ namespace DeviceRendering
             {
                 foreach (KeyValuePair<ScreenClsid, ScreenData> kvp in _screens)
                 {
-                    var screenData = kvp.Value;
-                    TouchScreen touchScreen = screenData.TouchScreen;
+                    TouchScreen touchScreen = kvp.Value.TouchScreen;
                     if (touchScreen != null)
                     {
                         touchScreen.SendToBack();
