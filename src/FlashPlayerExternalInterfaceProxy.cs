@@ -1,6 +1,5 @@
 using System;
 using AxShockwaveFlashObjects;
-using System.Runtime.InteropServices;
 
 namespace DeviceRendering
 {
@@ -38,17 +37,9 @@ namespace DeviceRendering
         /// </summary>
         public object Call(string functionName, params object[] arguments)
         {
-            try
-            {
-                string invoke = FlashPlayerExternalInterfaceSerializer.EncodeInvoke(functionName, arguments);
-                string result = _flashPlayer.CallFunction(invoke);
-                object returnValue = FlashPlayerExternalInterfaceSerializer.DecodeResult(result);
-                return returnValue;
-            }
-            catch (COMException)
-            {
-                throw;
-            }
+            string invoke = FlashPlayerExternalInterfaceSerializer.EncodeInvoke(functionName, arguments);
+            string result = _flashPlayer.CallFunction(invoke);
+            return FlashPlayerExternalInterfaceSerializer.DecodeResult(result);
         }
 
         protected void OnFunctionCall(FlashPlayerExternalInterfaceEventArgs e)
