@@ -9,29 +9,26 @@ namespace DeviceRendering
     public delegate void SendBrewEventHandler(object sender, BrewEventArgs e);
 
     /// <summary>
-    /// BrewEventArgs
+    /// Event data pairing an event code with its value; both are fixed at construction.
     /// </summary>
     public class BrewEventArgs
     {
         private int _eventCode;
         private int _value;
         /// <summary>
-        /// _eventCode
+        /// The event code.
         /// </summary>
         public int EventCode
         {
             get { return _eventCode; }
         }
         /// <summary>
-        /// _value
+        /// The event's value.
         /// </summary>
         public int Value
         {
             get { return _value; }
         }
-        /// <summary>
-        /// EventArgs
-        /// </summary>
         public BrewEventArgs(int eventCode, int value)
         {
             _value = value;

@@ -9,7 +9,7 @@ namespace DeviceRendering
     public delegate void SendBrewStringEventHandler(object sender, BrewStringEventArgs e);
 
     /// <summary>
-    /// BrewStringEventArgs
+    /// Event data pairing an event code with its text; both are fixed at construction.
     /// </summary>
     public class BrewStringEventArgs
     {
@@ -20,31 +20,25 @@ namespace DeviceRendering
         private int _eventCode;
         private string _eventString;
         /// <summary>
-        /// _eventCode
+        /// The event code.
         /// </summary>
         public int EventCode
         {
             get { return _eventCode; }
         }
         /// <summary>
-        /// _eventString
+        /// The event's text.
         /// </summary>
         public string EventString
         {
             get { return _eventString; }
         }
-        /// <summary>
-        /// EventArgs
-        /// </summary>
         public BrewStringEventArgs(int eventCode, string eventString)
         {
             _eventString = eventString;
             _eventCode = eventCode;
         }
 
-        /// <summary>
-        /// EventArgs
-        /// </summary>
         public BrewStringEventArgs(BrewEvents brewEvent, string eventString)
         {
             _eventString = eventString;
