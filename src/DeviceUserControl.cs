@@ -620,7 +620,7 @@ namespace DeviceRendering
                         break;
 
                     // Simulator Event Screen Rotate
-                    case 1290:   // SIM_SIMULATOR_EVT_SCREEN_ROTATE=0x0506
+                    case 1290:   // SIM_SIMULATOR_EVT_SCREEN_ROTATE=0x050A
                         OnSendBrewEvent(new BrewEventArgs(eventCode, msg));   // msg = 0, 1, 2, 3.  Each one represents a Screen Rotation degree
 
                         // Only 0 to 3 are quarter turns (0, 90, 180, 270 degrees), and any other
